@@ -162,22 +162,22 @@ namespace KNmRsnalBD
 
         public object AS_DataRequest(string ProviderName, object Data)
         {
-            object[] P;
-
-            // Any non-DBNull Data must already be an object[], otherwise the cast throws and
-            // reaches the caller as a COMException. DBNull is sent as [""].
-            if (!(Data is DBNull))
-            {
-                P = (object[])Data;
-            }
-            else
-            {
-                P = new object[1];
-                P[0] = "";
-            }
+            object[] P = null;
 
             try
             {
+                // Any non-DBNull Data must already be an object[], otherwise the cast throws and
+                // reaches the caller as a COMException. DBNull is sent as [""].
+                if (!(Data is DBNull))
+                {
+                    P = (object[])Data;
+                }
+                else
+                {
+                    P = new object[1];
+                    P[0] = "";
+                }
+
                 return com.AS_DataRequest(ProviderName, P);
             }
             catch (System.ServiceModel.FaultException e)
