@@ -4,6 +4,9 @@ using System.ServiceModel;
 using System.Text;
 using Xunit;
 
+// Mono's configuration reader, used by every ServiceHost being built, is not safe across threads.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace KNmRsnalBD.Tests
 {
     /// <summary>A KNmRsnal joined to the stand-in's host, opened in this process on a localhost port.</summary>
