@@ -69,9 +69,9 @@ namespace KNmRsnalBD
             }
             catch (System.ServiceModel.CommunicationException)
             {
-                // A dropped or timed-out connection gets one reconnect, one new login, then a
-                // single repeat of the same call. The repeat runs inside the catch block, so the
-                // other catch clauses do not handle its exceptions.
+                // A dropped connection gets one reconnect, one new login, then a single repeat of
+                // the same call. The repeat runs inside the catch block, so the other catch clauses
+                // do not handle its exceptions.
                 InicializaServer();
 
                 R = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -81,16 +81,10 @@ namespace KNmRsnalBD
                 }
                 return R;
             }
-            catch (System.TimeoutException)
+            catch (System.TimeoutException e)
             {
-                InicializaServer();
-
-                R = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (R == null)
-                {
-                    return System.DBNull.Value;
-                }
-                return R;
+                // A timeout is not retried: the server may already have applied the delta.
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + Message);
             }
 
             catch (Exception e)
@@ -314,8 +308,8 @@ namespace KNmRsnalBD
 
         /// <summary>
         /// Rebuilds the channel and then logs in again with the stored input. Only a login result
-        /// of 1 counts as failure and is raised with the service's error text. Both steps depend on
-        /// Set_Appserver and ProgramLogin having run earlier.
+        /// of 1 counts as failure and is raised with its error text (the service's, or the connection
+        /// error's). Both steps depend on Set_Appserver and ProgramLogin having run earlier.
         /// </summary>
         private void InicializaServer()
         {
@@ -329,12 +323,18 @@ namespace KNmRsnalBD
 
         /// <summary>
         /// Stores the arguments before building the channel so a later reconnect can repeat this
-        /// exact setup. The stored values change even if building the wrapper throws.
+        /// exact setup. The stored values change even if building the wrapper throws. A channel
+        /// from an earlier call is aborted first, so its connection is released.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+
+            if (com != null)
+            {
+                ((System.ServiceModel.IClientChannel)com).Abort();
+            }
 
             KactusDiscovery.ServiceWrapper<KNmRsnalBD.ServiceReference.IKNmRsnalWCF> ws =
               new KactusDiscovery.ServiceWrapper<KNmRsnalBD.ServiceReference.IKNmRsnalWCF>(valueA, valueB);
@@ -370,17 +370,17 @@ namespace KNmRsnalBD
             }
             catch (System.ServiceModel.CommunicationException e)
             {
-                // Connection failures and timeouts do not throw here. They return 0 with the
-                // exception text in p_txtError and 0 as the output value.
+                // Connection failures and timeouts do not throw here. They return 1 (failure) with
+                // the exception text in p_txtError and 0 as the output value.
                 p_data_out = 0;
                 p_txtError = e.Message;
-                return 0;
+                return 1;
             }
             catch (System.TimeoutException e)
             {
                 p_data_out = 0;
                 p_txtError = e.Message;
-                return 0;
+                return 1;
             }
             catch (Exception e)
             {
@@ -568,8 +568,8 @@ namespace KNmRsnalBD
 
 
         /// <summary>
-        /// Like AS_ApplyUpdates, this method retries once after a reconnect on a dropped connection
-        /// or a timeout. The input is cast again for the repeated call.
+        /// Like AS_ApplyUpdates, this method retries once after a reconnect on a dropped connection,
+        /// and reports a timeout without a retry. The input is cast again for the repeated call.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -600,17 +600,10 @@ namespace KNmRsnalBD
 
                 return result_B;
             }
-            catch (System.TimeoutException)
+            catch (System.TimeoutException e)
             {
-                InicializaServer();
-
-                object[] pDataIN_WS_B = (object[])pDataIN;
-                object[] pDataOUT_WS_B;
-
-                int result_B = com.EjecutarSQL(pDataIN_WS_B, out pDataOUT_WS_B, out pStError);
-                pDataOUT = pDataOUT_WS_B;
-
-                return result_B;
+                // A timeout is not retried: the server may already have run the statement.
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {
