@@ -65,7 +65,7 @@ namespace KNmRsnalBD
             }
             catch (System.ServiceModel.FaultException e)
             {
-                throw new System.Runtime.InteropServices.COMException(e.Message); ;
+                throw new System.Runtime.InteropServices.COMException(e.Message);
             }
             catch (System.ServiceModel.CommunicationException)
             {
@@ -107,7 +107,7 @@ namespace KNmRsnalBD
             }
 
             object[] P;
-            if ((Params is object[]) && !(Params is DBNull))
+            if (Params is object[])
             {
                 P = (object[])Params;
             }
