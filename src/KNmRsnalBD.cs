@@ -336,9 +336,7 @@ namespace KNmRsnalBD
                 ((System.ServiceModel.IClientChannel)com).Abort();
             }
 
-            KactusDiscovery.ServiceWrapper<KNmRsnalBD.ServiceReference.IKNmRsnalWCF> ws =
-              new KactusDiscovery.ServiceWrapper<KNmRsnalBD.ServiceReference.IKNmRsnalWCF>(valueA, valueB);
-            com = ws.Channel;
+            com = new KactusDiscovery.ServiceWrapper<KNmRsnalBD.ServiceReference.IKNmRsnalWCF>(valueA, valueB).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
@@ -356,10 +354,9 @@ namespace KNmRsnalBD
             {
                 g_data_in = p_data_in;
 
-                object[] pdatain = (object[])p_data_in;
                 object[] pdataout;
 
-                int r = com.ProgramLogin(pdatain, out pdataout, out p_txtError);
+                int r = com.ProgramLogin((object[])p_data_in, out pdataout, out p_txtError);
 
                 p_data_out = pdataout;
                 return r;
@@ -489,10 +486,9 @@ namespace KNmRsnalBD
             {
                 // pArrPrograma must be an object[], otherwise the cast throws. That error is
                 // reported through the final general catch clause.
-                object[] pDataIN_WCF = (object[])pArrPrograma;
                 object[] pDataOUT_WCF;
 
-                com.BuscarPathProgramaArreglo(pDataIN_WCF, pStParams, pStTipUsua, pStCodUsua, out pDataOUT_WCF);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out pDataOUT_WCF);
 
                 pDataOUT = pDataOUT_WCF;
 
@@ -519,9 +515,7 @@ namespace KNmRsnalBD
         {
             try
             {
-                object[] pDataIN_WS = (object[])pDataIN;
-                int result = com.GenerarRMT(pDataIN_WS);
-                return result;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (System.ServiceModel.FaultException e)
             {
@@ -545,8 +539,7 @@ namespace KNmRsnalBD
         {
             try
             {
-                object[] pDataIN_WS = (object[])pDataIN;
-                com.AsignaEmpresa(pDataIN_WS);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (System.ServiceModel.FaultException e)
             {
@@ -592,13 +585,10 @@ namespace KNmRsnalBD
             {
                 InicializaServer();
 
-                object[] pDataIN_WS_B = (object[])pDataIN;
-                object[] pDataOUT_WS_B;
+                result = com.EjecutarSQL((object[])pDataIN, out pDataOUT_WS, out pStError);
+                pDataOUT = pDataOUT_WS;
 
-                int result_B = com.EjecutarSQL(pDataIN_WS_B, out pDataOUT_WS_B, out pStError);
-                pDataOUT = pDataOUT_WS_B;
-
-                return result_B;
+                return result;
             }
             catch (System.TimeoutException e)
             {
