@@ -388,25 +388,25 @@ namespace KNmRsnalBD
 
         public int Generic(object pDataIN, out object pDataOUT)
         {
-            object[] g_pDataIN;
+            object[] pDataIN_WCF;
             // COM Null is sent as [""]. Any other value must already be an object[].
             if (pDataIN is DBNull)
             {
-                g_pDataIN = new object[1];
-                g_pDataIN[0] = "";
+                pDataIN_WCF = new object[1];
+                pDataIN_WCF[0] = "";
             }
             else
             {
-                g_pDataIN = (object[])pDataIN;
+                pDataIN_WCF = (object[])pDataIN;
             }
 
             try
             {
-                object[] pDataOUT_new;
+                object[] pDataOUT_WCF;
 
-                int r = com.Generic(g_pDataIN, out pDataOUT_new);
+                int r = com.Generic(pDataIN_WCF, out pDataOUT_WCF);
 
-                pDataOUT = pDataOUT_new;
+                pDataOUT = pDataOUT_WCF;
 
                 return r;
 
