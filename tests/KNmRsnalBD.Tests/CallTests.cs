@@ -4,9 +4,9 @@ using Xunit;
 
 namespace KNmRsnalBD.Tests
 {
-    public class JobTests : ServerTest
+    public class CallTests : ServerTest
     {
-        public JobTests() : base(8611)
+        public CallTests() : base(8611)
         {
         }
 
